@@ -1,0 +1,10 @@
+namespace PelsaVik.Core.CommonTypes.DatabaseContextConfig
+{
+    /// <summary>
+    /// How the application authenticates its users
+    /// </summary>
+    public enum ApplicationAuthType
+    {
+        CertificateAuth
+    }
+}

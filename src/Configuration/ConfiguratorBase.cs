@@ -535,6 +535,10 @@ namespace PelsaVik.Core.Util.Configuration
             try
             {
                 siteName = RegistryConfiguration.GetStringValueFromInstallHive(string.Format(@"{0}\{1}", _applicationRegistryRoot, "Install"), "WebSiteDescription");
+                if (string.IsNullOrEmpty(siteName))
+                {
+                    siteName = cDefaultSiteName;
+                }
             }
             catch
             {

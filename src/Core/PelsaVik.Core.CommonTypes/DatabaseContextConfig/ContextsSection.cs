@@ -32,6 +32,14 @@ namespace PelsaVik.Core.CommonTypes.DatabaseContextConfig
                 return (ElementsConfig)this["elementConfig"];
             }
         }
+
+        /// <summary>
+        /// Writes the whole section: Mono leaves out the parts read from the file that a save did not change
+        /// </summary>
+        protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
+        {
+            return base.SerializeSection(parentElement, name, ConfigurationSaveMode.Full);
+        }
     }
 
     /// <summary>

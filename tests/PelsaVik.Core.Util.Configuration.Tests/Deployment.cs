@@ -100,7 +100,11 @@ namespace PelsaVik.Core.Util.Configuration.Tests
             ServiceAppConfig = Write(Path.Combine("Service", "bin", "app.config"), cServiceAppConfig);
             Directory.CreateDirectory(Path.Combine(Root, "ClientApp"));
             Configurator = new TestConfigurator(Root + Path.DirectorySeparatorChar, RegistryRoot);
+            _previousDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Root;
         }
+
+        private readonly string _previousDirectory;
 
         public string Root { get; private set; }
 
@@ -123,8 +127,21 @@ namespace PelsaVik.Core.Util.Configuration.Tests
             return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(RegistryRoot + @"\" + subKey);
         }
 
+        /// <summary>
+        /// The ASP.NET host's part, which IIS does on Windows: the deployment folder is the site's root, so that
+        /// WebConfigurationManager.OpenWebConfiguration finds application/web.config. The library names the application
+        /// Path.AltDirectorySeparatorChar + application, which is '\' under MONO_IOMAP, so the root is given that way.
+        /// </summary>
+        public void HostWebApplications()
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", Configurator.ConfigurationDirectoryPath + Path.DirectorySeparatorChar);
+            AppDomain.CurrentDomain.SetData(".appVPath", Path.AltDirectorySeparatorChar.ToString());
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+        }
+
         public void Dispose()
         {
+            Environment.CurrentDirectory = _previousDirectory;
             Directory.Delete(Root, true);
         }
     }

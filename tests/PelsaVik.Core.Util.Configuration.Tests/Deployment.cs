@@ -132,15 +132,16 @@ namespace PelsaVik.Core.Util.Configuration.Tests
         /// WebConfigurationManager.OpenWebConfiguration finds application/web.config. The library names the application
         /// Path.AltDirectorySeparatorChar + application, which is '\' under MONO_IOMAP, so the root is given that way.
         /// </summary>
-        public void HostWebApplications()
+        public void HostWebApplications(bool hosted = true)
         {
-            AppDomain.CurrentDomain.SetData(".appPath", Configurator.ConfigurationDirectoryPath + Path.DirectorySeparatorChar);
-            AppDomain.CurrentDomain.SetData(".appVPath", Path.AltDirectorySeparatorChar.ToString());
-            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            AppDomain.CurrentDomain.SetData(".appPath", hosted ? Configurator.ConfigurationDirectoryPath + Path.DirectorySeparatorChar : null);
+            AppDomain.CurrentDomain.SetData(".appVPath", hosted ? Path.AltDirectorySeparatorChar.ToString() : null);
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", hosted ? "yes" : null);
         }
 
         public void Dispose()
         {
+            HostWebApplications(false);
             Environment.CurrentDirectory = _previousDirectory;
             Directory.Delete(Root, true);
         }

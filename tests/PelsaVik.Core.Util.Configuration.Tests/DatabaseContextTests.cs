@@ -53,6 +53,7 @@ namespace PelsaVik.Core.Util.Configuration.Tests
                 Assert.True(TestConfigurator.SaveOrder(deployment.ServiceAppConfig, "Test;Archive;Production"));
                 Assert.Equal("Test;Archive;Production", deployment.Configurator.GetAppElementConfig().DatabaseOrder);
                 Assert.Equal("Willkommen", deployment.Configurator.GetAppElementConfig().Text);
+                Assert.Equal(contexts.Select(c => c.ToString()), deployment.Configurator.GetConfigurationList().Select(c => c.ToString()));
             }
         }
 

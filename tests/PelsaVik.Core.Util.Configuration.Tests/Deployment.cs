@@ -131,6 +131,7 @@ namespace PelsaVik.Core.Util.Configuration.Tests
         /// The ASP.NET host's part, which IIS does on Windows: the deployment folder is the site's root, so that
         /// WebConfigurationManager.OpenWebConfiguration finds application/web.config. The library names the application
         /// Path.AltDirectorySeparatorChar + application, which is '\' under MONO_IOMAP, so the root is given that way.
+        /// With hosted false the host's part is undone, so that other tests read plain configuration files again.
         /// </summary>
         public void HostWebApplications(bool hosted = true)
         {

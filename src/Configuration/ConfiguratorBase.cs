@@ -1087,9 +1087,9 @@ namespace PelsaVik.Core.Util.Configuration
             }
             this.DeleteConfigurationUtilityRootKey();
             this.CreateConfigurationUtilityRootKey("ConfigurationUtility");
+            this.WriteDatabaseDescriptionOrderKey((configElement.DatabaseOrder.Split(ConfiguratorBase.cValueSeparator).ToList()));
             using (Microsoft.Win32.RegistryKey polyOptKeyApplicationConfigurationUtility = this.GetApplicationConfigurationUtilityRegistryKey(true))
             {
-                this.WriteDatabaseDescriptionOrderKey((configElement.DatabaseOrder.Split(ConfiguratorBase.cValueSeparator).ToList()));
                 ConfiguratorBase.SetValuesFromConfiguratinElement(configuration, configElement, polyOptKeyApplicationConfigurationUtility);
                 if (securityMode != null)
                 {

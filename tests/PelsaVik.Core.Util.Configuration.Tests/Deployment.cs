@@ -61,6 +61,11 @@ namespace PelsaVik.Core.Util.Configuration.Tests
             return ReplaceIISAddressInReportConfig(directoryClickOnceVersion, file, hostAndPortInfo, securityMode);
         }
 
+        public bool WriteElementToRegistry(List<FilesConfiguration.DatabaseContextConfiguration> configuration, ElementsConfig configElement, SecurityMode securityMode)
+        {
+            return WriteConfiguratinElementToRegistry(configuration, configElement, securityMode);
+        }
+
         public void SwitchAuthentication(ElementsConfig configElement, SecurityMode securityMode, string applicationName, bool isOwinTypeAuth)
         {
             SwitchAuthenticationMode(configElement, securityMode, applicationName, isOwinTypeAuth);

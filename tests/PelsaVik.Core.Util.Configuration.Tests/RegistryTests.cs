@@ -40,6 +40,34 @@ namespace PelsaVik.Core.Util.Configuration.Tests
         }
 
         [Fact]
+        public void WriteConfiguratinElementToRegistry_WritesContextsLoginMessageOrderAndSecurityMode()
+        {
+            using (Deployment deployment = new Deployment())
+            {
+                TestConfigurator configurator = deployment.Configurator;
+                var contexts = configurator.GetConfigurationList();
+                ElementsConfig element = configurator.GetAppElementConfig();
+                Assert.True(configurator.WriteConfiguratinElementToRegistry(contexts, element));
+                using (RegistryKey key = configurator.GetApplicationConfigurationUtilityRegistryKey(false))
+                {
+                    string[] names = key.GetValueNames();
+                    Assert.Equal(contexts.Select(c => c.ToString()).OrderBy(c => c),
+                        ConfiguratorBase.CreateConfigurationFromDatabaseContext(key).Select(c => c.ToString()).OrderBy(c => c));
+                    Assert.Equal("Willkommen", ConfiguratorBase.GetConfigurationElement(key, names).Text);
+                    Assert.True(ConfiguratorBase.GetConfigurationElement(key, names).Bold);
+                }
+                Assert.Equal(new[] { "Production", "Test" }, configurator.ReadDatabaseDescriptionOrderKey());
+
+                Assert.True(configurator.WriteElementToRegistry(contexts, element, SecurityMode.Message));
+                using (RegistryKey key = configurator.GetApplicationConfigurationUtilityRegistryKey(false))
+                {
+                    Assert.Equal(SecurityMode.Message, ConfiguratorBase.GetSecurityMode(key, key.GetValueNames()));
+                    Assert.Equal(2, ConfiguratorBase.CreateConfigurationFromDatabaseContext(key).Count);
+                }
+            }
+        }
+
+        [Fact]
         public void ReadingTheKey_ReturnsWrittenValuesAndSkipsMalformedContexts()
         {
             using (Deployment deployment = new Deployment())

@@ -50,11 +50,11 @@ namespace PelsaVik.Core.Util.Configuration.Tests
                 Assert.True(configurator.WriteConfiguratinElementToRegistry(contexts, element));
                 using (RegistryKey key = configurator.GetApplicationConfigurationUtilityRegistryKey(false))
                 {
-                    string[] names = key.GetValueNames();
                     Assert.Equal(contexts.Select(c => c.ToString()).OrderBy(c => c),
                         ConfiguratorBase.CreateConfigurationFromDatabaseContext(key).Select(c => c.ToString()).OrderBy(c => c));
-                    Assert.Equal("Willkommen", ConfiguratorBase.GetConfigurationElement(key, names).Text);
-                    Assert.True(ConfiguratorBase.GetConfigurationElement(key, names).Bold);
+                    ElementsConfig read = ConfiguratorBase.GetConfigurationElement(key, key.GetValueNames());
+                    Assert.Equal("Willkommen", read.Text);
+                    Assert.True(read.Bold);
                 }
                 Assert.Equal(new[] { "Production", "Test" }, configurator.ReadDatabaseDescriptionOrderKey());
 

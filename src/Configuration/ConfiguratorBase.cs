@@ -1944,8 +1944,8 @@ namespace PelsaVik.Core.Util.Configuration
                 if (FilesConfiguration.CheckConfigurationFile(configFilePath))
                 {
                     XDocument xmlDocument = XDocument.Load(configFilePath);
-                    XAttribute addressAttribute = ((xmlDocument.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).SingleOrDefault(n => (n as XElement).Name.LocalName.CompareTo("deploymentProvider") == 0) as XElement).Attributes())
-                                                                                        .SingleOrDefault(a => a.Name.LocalName.CompareTo("codebase") == 0);
+                    XAttribute addressAttribute = ((xmlDocument.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).SingleOrDefault(n => (n as XElement).Name.LocalName.CompareTo("deploymentProvider") == 0) as XElement)?.Attributes())
+                                                                                        ?.SingleOrDefault(a => a.Name.LocalName.CompareTo("codebase") == 0);
                     if (addressAttribute != null && !string.IsNullOrEmpty(addressAttribute.Value.Trim()))
                     {
                         addressAttribute.Value = ConfiguratorBase.GetUrlWithNewHostAndPort(addressAttribute.Value, hostAndPortInfo, securityMode);
@@ -1980,7 +1980,8 @@ namespace PelsaVik.Core.Util.Configuration
             if (FilesConfiguration.CheckConfigurationFile(filePath))
             {
                 XDocument configDelpoy = XDocument.Load(filePath);
-                XAttribute endpointAddress = ((configDelpoy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).SingleOrDefault(n => (n as XElement).Name.LocalName.CompareTo("endpoint") == 0) as XElement).Attributes())
+                List<XNode> endpoints = configDelpoy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).Where(n => (n as XElement).Name.LocalName.CompareTo("endpoint") == 0).ToList();
+                XAttribute endpointAddress = endpoints.Count != 1 ? null : ((endpoints[0] as XElement).Attributes())
                                                             .SingleOrDefault(a => a.Name.LocalName.CompareTo("address") == 0);
                 if (endpointAddress != null && !string.IsNullOrEmpty(endpointAddress.Value.Trim()))
                 {

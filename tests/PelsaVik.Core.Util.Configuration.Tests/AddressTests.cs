@@ -85,6 +85,15 @@ namespace PelsaVik.Core.Util.Configuration.Tests
                 Assert.Equal("reports2:8443", TestConfigurator.ReportingAddress(clientConfig));
                 Assert.Contains("<value>https://reports2:8443/Reporting/Service.svc</value>", File.ReadAllText(clientConfig));
                 Assert.Contains("https://newhost:8443/Service/Service.svc", File.ReadAllText(clientConfig));
+
+                string severalEndpoints = cClientConfig.Replace("</client>", @"<endpoint address=""http://otherhost/Service/Other.svc"" binding=""wsHttpBinding"" contract=""IOther"" name=""Other"" />
+    </client>");
+                File.WriteAllText(clientConfig, severalEndpoints);
+                Assert.Equal("oldhost:80", FilesConfiguration.GetIPAndPortFromConfigurationFile(clientConfig, FilesConfiguration.cNodeEndpoint, FilesConfiguration.cAttributeAddress));
+                Assert.False(configurator.ReplaceIISAddressInConfigDelpoy(cVersionDirectory, "PelsaVik.exe.config.deploy", "newhost:8443", SecurityMode.Transport));
+                Assert.Equal(severalEndpoints, File.ReadAllText(clientConfig));
+                File.WriteAllText(clientConfig, "<configuration />");
+                Assert.False(configurator.ReplaceIISAddressInConfigDelpoy(cVersionDirectory, "PelsaVik.exe.config.deploy", "newhost:8443", SecurityMode.Transport));
             }
         }
     }

@@ -207,7 +207,7 @@ namespace PelsaVik.Core.Util.Configuration
         {
           // check for count of required directories in specified directory
           if (directories != null &&
-            directories.Count() == direcoriesCount)
+            directories.Count(d => Directory.Exists(Path.Combine(path, d))) == direcoriesCount)
           {
             // check for files inside
             if (!files.IsNullOrEmpty())
@@ -307,7 +307,7 @@ namespace PelsaVik.Core.Util.Configuration
 
         var strIP = XDocument.Load(configFilePath).DescendantNodes()
           .Where(n => n.NodeType == XmlNodeType.Element)
-          .SingleOrDefault(n => (n as XElement).Name.LocalName.CompareTo(findNode) == 0) as XElement;
+          .FirstOrDefault(n => (n as XElement).Name.LocalName.CompareTo(findNode) == 0) as XElement;
 
         if (strIP != null)
         {

@@ -1106,6 +1106,11 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 polyOptKey.SetValue("LoginMessage", configElement.Text);
                 polyOptKey.SetValue("LoginMessageBold", configElement.Bold);
+                polyOptKey.SetValue("ShowBOSSUserCount", configElement.ShowUserCount);
+                polyOptKey.SetValue("TimeTrackModule", configElement.TimeTrackModule);
+                polyOptKey.SetValue("ActiveDirectoryAuthentication", configElement.ActiveDirectoryAuthentication);
+                polyOptKey.SetValue("BypassLogin", configElement.BypassLogin);
+                polyOptKey.SetValue("Language", configElement.Language);
             }
             foreach (FilesConfiguration.DatabaseContextConfiguration item in configuration)
             {

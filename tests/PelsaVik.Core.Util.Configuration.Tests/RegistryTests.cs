@@ -40,13 +40,14 @@ namespace PelsaVik.Core.Util.Configuration.Tests
         }
 
         [Fact]
-        public void WriteConfiguratinElementToRegistry_WritesContextsLoginMessageOrderAndSecurityMode()
+        public void WriteConfiguratinElementToRegistry_WritesContextsLoginSettingsOrderAndSecurityMode()
         {
             using (Deployment deployment = new Deployment())
             {
                 TestConfigurator configurator = deployment.Configurator;
                 var contexts = configurator.GetConfigurationList();
                 ElementsConfig element = configurator.GetAppElementConfig();
+                element.ShowUserCount = element.TimeTrackModule = element.ActiveDirectoryAuthentication = element.BypassLogin = true;
                 Assert.True(configurator.WriteConfiguratinElementToRegistry(contexts, element));
                 using (RegistryKey key = configurator.GetApplicationConfigurationUtilityRegistryKey(false))
                 {
@@ -55,6 +56,8 @@ namespace PelsaVik.Core.Util.Configuration.Tests
                     ElementsConfig read = ConfiguratorBase.GetConfigurationElement(key, key.GetValueNames());
                     Assert.Equal("Willkommen", read.Text);
                     Assert.True(read.Bold);
+                    Assert.True(read.ShowUserCount && read.TimeTrackModule && read.ActiveDirectoryAuthentication && read.BypassLogin);
+                    Assert.Equal("de", read.Language);
                 }
                 Assert.Equal(new[] { "Production", "Test" }, configurator.ReadDatabaseDescriptionOrderKey());
 

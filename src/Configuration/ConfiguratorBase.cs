@@ -2154,86 +2154,92 @@ namespace PelsaVik.Core.Util.Configuration
             string trustedRootTempFile = Path.GetRandomFileName();
             string interTempFile1 = Path.GetRandomFileName();
             string interTempFile2 = Path.GetRandomFileName();
-            File.WriteAllBytes(pfxCertTempFile, Resources.PelsaVik);
-            if (!hasRootCertificate)
+            try
             {
-                File.WriteAllBytes(trustedRootTempFile, Resources.TrustedRoot);
-            }
-
-            if (!hasIntermediateCertificate)
-            {
-                File.WriteAllBytes(interTempFile1, Resources.Intermediate1);
-            }
-
-            if (!hasIntermediateCertificate)
-            {
-                File.WriteAllBytes(interTempFile2, Resources.Intermediate2);
-            }
-
-            if (File.Exists(pfxCertTempFile))
-            {
-                if ((File.Exists(trustedRootTempFile) && !hasRootCertificate) || hasRootCertificate)
+                File.WriteAllBytes(pfxCertTempFile, Resources.PelsaVik);
+                if (!hasRootCertificate)
                 {
-                    if ((File.Exists(interTempFile1) || File.Exists(interTempFile2) && !hasIntermediateCertificate) || hasIntermediateCertificate)
+                    File.WriteAllBytes(trustedRootTempFile, Resources.TrustedRoot);
+                }
+
+                if (!hasIntermediateCertificate)
+                {
+                    File.WriteAllBytes(interTempFile1, Resources.Intermediate1);
+                }
+
+                if (!hasIntermediateCertificate)
+                {
+                    File.WriteAllBytes(interTempFile2, Resources.Intermediate2);
+                }
+
+                if (File.Exists(pfxCertTempFile))
+                {
+                    if ((File.Exists(trustedRootTempFile) && !hasRootCertificate) || hasRootCertificate)
                     {
-                        DirectoryInfo taketCertAndCertmgrFilesDirectory = new DirectoryInfo(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())));
-                        FileInfo[] deployFiles = taketCertAndCertmgrFilesDirectory.GetFiles("*" + cDeployExtention, SearchOption.AllDirectories);
-                        ChangeDeployFilesExtentionsToNative(deployFiles);
-                        string pwC = "PFX_PASSWORD_PLACEHOLDER";
-                        string certificateManagerRootStoreCommandLine = "-add {0} -s -r localmachine root";
-                        string certificateManagerCAStoreCommandLine = "-add -c {0} -s -r localmachine CA";
-                        string mageCommandLinePFX = " -Update \"{0}\" -CertFile \"{1}\" -Password \"{2}\" -Algorithm sha256RSA";
-                        string mageCommandLineManifest = " -Update \"{0}\" -AppManifest \"{1}\" -Publisher PelsaVik -Algorithm sha256RSA";
-                        string mageCommandLineSignApplication = " -Sign \"{0}\" -CertFile \"{1}\" -Password \"{2}\"";
-                        string arguments = string.Empty;
-                        if (!hasRootCertificate)
+                        if ((File.Exists(interTempFile1) || File.Exists(interTempFile2) && !hasIntermediateCertificate) || hasIntermediateCertificate)
                         {
-                            arguments = string.Format(certificateManagerRootStoreCommandLine, trustedRootTempFile);
-                            signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
+                            DirectoryInfo taketCertAndCertmgrFilesDirectory = new DirectoryInfo(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())));
+                            FileInfo[] deployFiles = taketCertAndCertmgrFilesDirectory.GetFiles("*" + cDeployExtention, SearchOption.AllDirectories);
+                            ChangeDeployFilesExtentionsToNative(deployFiles);
+                            string pwC = "PFX_PASSWORD_PLACEHOLDER";
+                            string certificateManagerRootStoreCommandLine = "-add {0} -s -r localmachine root";
+                            string certificateManagerCAStoreCommandLine = "-add -c {0} -s -r localmachine CA";
+                            string mageCommandLinePFX = " -Update \"{0}\" -CertFile \"{1}\" -Password \"{2}\" -Algorithm sha256RSA";
+                            string mageCommandLineManifest = " -Update \"{0}\" -AppManifest \"{1}\" -Publisher PelsaVik -Algorithm sha256RSA";
+                            string mageCommandLineSignApplication = " -Sign \"{0}\" -CertFile \"{1}\" -Password \"{2}\"";
+                            string arguments = string.Empty;
+                            if (!hasRootCertificate)
+                            {
+                                arguments = string.Format(certificateManagerRootStoreCommandLine, trustedRootTempFile);
+                                signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            if (signResult && !hasIntermediateCertificate)
+                            {
+                                arguments = string.Format(certificateManagerCAStoreCommandLine, interTempFile1);
+                                signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            if (signResult && !hasIntermediateCertificate)
+                            {
+                                arguments = string.Format(certificateManagerCAStoreCommandLine, interTempFile2);
+                                signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            if (signResult)
+                            {
+                                arguments = string.Format(mageCommandLinePFX, applicationManifestFilePath, pfxCertTempFile, pwC);
+                                signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            if (signResult)
+                            {
+                                arguments = string.Format(mageCommandLineManifest, applicationFilePath, applicationManifestFilePath);
+                                signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            if (signResult)
+                            {
+                                arguments = string.Format(mageCommandLineSignApplication, applicationFilePath, pfxCertTempFile, pwC);
+                                signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
+                            }
+                            ChangeNativeFilesExtentionsToDeploy(deployFiles);
                         }
-                        if (signResult && !hasIntermediateCertificate)
-                        {
-                            arguments = string.Format(certificateManagerCAStoreCommandLine, interTempFile1);
-                            signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
-                        }
-                        if (signResult && !hasIntermediateCertificate)
-                        {
-                            arguments = string.Format(certificateManagerCAStoreCommandLine, interTempFile2);
-                            signResult = StartProcess(new ProcessStartInfo("certmgr.exe", arguments) { UseShellExecute = true }, arguments);
-                        }
-                        if (signResult)
-                        {
-                            arguments = string.Format(mageCommandLinePFX, applicationManifestFilePath, pfxCertTempFile, pwC);
-                            signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
-                        }
-                        if (signResult)
-                        {
-                            arguments = string.Format(mageCommandLineManifest, applicationFilePath, applicationManifestFilePath);
-                            signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
-                        }
-                        if (signResult)
-                        {
-                            arguments = string.Format(mageCommandLineSignApplication, applicationFilePath, pfxCertTempFile, pwC);
-                            signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
-                        }
-                        File.Delete(pfxCertTempFile);
-                        if (!hasRootCertificate)
-                        {
-                            File.Delete(trustedRootTempFile);
-                        }
-                        if (!hasIntermediateCertificate)
-                        {
-                            File.Delete(interTempFile1);
-                        }
-                        if (!hasIntermediateCertificate)
-                        {
-                            File.Delete(interTempFile2);
-                        }
-                        ChangeNativeFilesExtentionsToDeploy(deployFiles);
                     }
                 }
             }
-            ConfiguratorBase.DeleteMageAndCertmgrFiles("mage.exe", "certmgr.exe");
+            finally
+            {
+                File.Delete(pfxCertTempFile);
+                if (!hasRootCertificate)
+                {
+                    File.Delete(trustedRootTempFile);
+                }
+                if (!hasIntermediateCertificate)
+                {
+                    File.Delete(interTempFile1);
+                }
+                if (!hasIntermediateCertificate)
+                {
+                    File.Delete(interTempFile2);
+                }
+                ConfiguratorBase.DeleteMageAndCertmgrFiles("mage.exe", "certmgr.exe");
+            }
             return signResult;
         }
 
@@ -2414,6 +2420,7 @@ namespace PelsaVik.Core.Util.Configuration
                 {
                     System.Threading.Thread.Sleep(200);
                 }
+                operationResult = operationResult && p.ExitCode == 0;
             }
             return operationResult;
         }

@@ -76,6 +76,28 @@ namespace PelsaVik.Core.Util.Configuration.Tests
             }
         }
 
+        [Fact]
+        public void SignApplicationManifest_FailsWhenMageFailsAndLeavesNoKeyFileBehind()
+        {
+            using (Deployment deployment = new Deployment())
+            {
+                TestConfigurator configurator = deployment.Configurator;
+                string version = Path.Combine("ClientApp", "Application Files", "PelsaVik_" + configurator.GetAssemblyVersionDirectoryPath());
+                string manifest = deployment.Write(Path.Combine(version, "PelsaVik.exe.manifest"), string.Empty);
+                deployment.Write(Path.Combine("ClientApp", "PelsaVik.application"), cDeploymentManifest);
+                string[] workingDirectory = Directory.GetFiles(Directory.GetCurrentDirectory());
+
+                Assert.False(configurator.SignApplicationManifest("PelsaVik.application", cVersionDirectory, "PelsaVik.exe.manifest", "ClientApp"));
+                Assert.Equal(workingDirectory, Directory.GetFiles(Directory.GetCurrentDirectory()));
+
+                File.WriteAllText(manifest, cApplicationManifest);
+                deployment.Write(Path.Combine(version, "PelsaVik.exe.deploy"), "PelsaVik");
+                Directory.CreateDirectory(Path.Combine(deployment.Root, version, "PelsaVik.exe"));
+                Assert.ThrowsAny<IOException>(() => configurator.SignApplicationManifest("PelsaVik.application", cVersionDirectory, "PelsaVik.exe.manifest", "ClientApp"));
+                Assert.Equal(workingDirectory, Directory.GetFiles(Directory.GetCurrentDirectory()));
+            }
+        }
+
         /// <summary>
         /// The install URL that the setup.exe stand-in in that folder recorded; it runs on its own, so this waits for it
         /// </summary>

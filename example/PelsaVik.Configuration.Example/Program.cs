@@ -34,7 +34,7 @@ namespace PelsaVik.Configuration.Example
 
         public override bool IsPathValid(out string message)
         {
-            return FilesConfiguration.IsPathValid(out message, ConfigurationDirectoryPath, Directory.GetDirectories(ConfigurationDirectoryPath), 2,
+            return FilesConfiguration.IsPathValid(out message, ConfigurationDirectoryPath, new[] { ClickOnceRootDirectory, ServiceDirectory }, 2,
                 new List<string> { Path.Combine(ConfigurationDirectoryPath, ServiceDirectory, "bin", FilesConfiguration.cFileAppConfig), ApplicationFile });
         }
 

@@ -1,7 +1,6 @@
 namespace PelsaVik.Core.Util.Configuration
 {
   using System;
-  using System.Collections.Generic;
   using System.Linq;
   using Microsoft.Win32;
 
@@ -40,19 +39,18 @@ namespace PelsaVik.Core.Util.Configuration
       if (!string.IsNullOrEmpty(version))
       {
         Guid result;
-        result = new Guid();
         if (!Guid.TryParse(guid, out result))
           return false;
         using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
         {
           if (baseKey != null)
           {
-            using (RegistryKey uninstallKey = baseKey.OpenSubKey(string.Format("{0}\\{1}", (object) "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", (object) guid), true))
+            using (RegistryKey uninstallKey = baseKey.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", guid), true))
             {
               if (uninstallKey == null)
                 return false;
               uninstallKey.DeleteValue(cRegistryDisplayVersion, false);
-              uninstallKey.SetValue(cRegistryDisplayVersion, (object) version);
+              uninstallKey.SetValue(cRegistryDisplayVersion, version);
               return true;
             }
           }
@@ -76,9 +74,9 @@ namespace PelsaVik.Core.Util.Configuration
             if (installKey != null)
             {
               string[] valueNames = installKey.GetValueNames();
-              if (valueNames != null && ((IEnumerable<string>) valueNames).Any<string>())
+              if (valueNames != null && valueNames.Any())
               {
-                string valueName = ((IEnumerable<string>) valueNames).SingleOrDefault<string>((Func<string, bool>) (k => string.Equals(k, key, StringComparison.InvariantCultureIgnoreCase)));
+                string valueName = valueNames.SingleOrDefault(k => string.Equals(k, key, StringComparison.InvariantCultureIgnoreCase));
                 if (!string.IsNullOrEmpty(valueName))
                   return installKey.GetValue(valueName).ToString();
               }

@@ -193,7 +193,7 @@ namespace PelsaVik.Core.Util.Configuration
     /// <param name="files">Files to validate</param>
     /// <returns>True if all ok</returns>
     public static bool IsPathValid(out string message, string path,
-      IEnumerable<string> directories, int direcoriesCount, List<string>
+      IEnumerable<string> directories, int directoriesCount, List<string>
       files)
     {
       bool result = false;
@@ -207,7 +207,7 @@ namespace PelsaVik.Core.Util.Configuration
         {
           // check for count of required directories in specified directory
           if (directories != null &&
-            directories.Count(d => Directory.Exists(Path.Combine(path, d))) == direcoriesCount)
+            directories.Count(d => Directory.Exists(Path.Combine(path, d))) == directoriesCount)
           {
             // check for files inside
             if (!files.IsNullOrEmpty())
@@ -305,18 +305,18 @@ namespace PelsaVik.Core.Util.Configuration
       {
         CheckConfigurationFile(configFilePath);
 
-        var strIP = XDocument.Load(configFilePath).DescendantNodes()
+        var element = XDocument.Load(configFilePath).DescendantNodes()
           .Where(n => n.NodeType == XmlNodeType.Element)
           .FirstOrDefault(n => (n as XElement).Name.LocalName.CompareTo(findNode) == 0) as XElement;
 
-        if (strIP != null)
+        if (element != null)
         {
-          var attribute = strIP.Attributes()
+          var attribute = element.Attributes()
             .SingleOrDefault(a => a.Name.LocalName.CompareTo(findAttribute) == 0);
 
           if (attribute != null)
           {
-            result = attribute.Value.ToString();
+            result = attribute.Value;
 
             result = ConfiguratorBase.GetIPAndPortString(result);
           }

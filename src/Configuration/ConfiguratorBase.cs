@@ -110,14 +110,14 @@ namespace PelsaVik.Core.Util.Configuration
         /// <returns>Normalized assembly version string</returns>
         public virtual string GetAssemblyVersionDirectoryPath()
         {
-            string iniPath = string.Empty;
+            string versionDirectory = string.Empty;
             Assembly asm = Assembly.GetExecutingAssembly();
             if (asm != null)
             {
                 Version ver = asm.GetName().Version;
-                iniPath = string.Format("{0}_{1}_{2}_{3}", ver.Major.ToString(), ver.Minor.ToString(), ver.Build.ToString(), ver.Revision.ToString());
+                versionDirectory = string.Format("{0}_{1}_{2}_{3}", ver.Major.ToString(), ver.Minor.ToString(), ver.Build.ToString(), ver.Revision.ToString());
             }
-            return iniPath;
+            return versionDirectory;
         }
 
         /// <summary>
@@ -562,9 +562,9 @@ namespace PelsaVik.Core.Util.Configuration
                 object securityModeObject = polyOptKey.GetValue(securityModeName);
                 if (securityModeObject != null)
                 {
-                    string securityModeString2 = securityModeObject.ToString();
+                    string securityModeString = securityModeObject.ToString();
                     int securityModeNumeric = 0;
-                    if (int.TryParse(securityModeString2, out securityModeNumeric))
+                    if (int.TryParse(securityModeString, out securityModeNumeric))
                     {
                         securityMode = (SecurityMode)securityModeNumeric;
                     }
@@ -641,13 +641,13 @@ namespace PelsaVik.Core.Util.Configuration
         {
             string data = null;
             ValidateArgumentsForRegistryKeysRead(polyOptKey, names);
-            string postBackUrlName = names.SingleOrDefault(k => k == "ida:AADInstance");
-            if (!string.IsNullOrEmpty(postBackUrlName))
+            string adInstanceName = names.SingleOrDefault(k => k == "ida:AADInstance");
+            if (!string.IsNullOrEmpty(adInstanceName))
             {
-                object postBackUrlInfo = polyOptKey.GetValue(postBackUrlName);
-                if (postBackUrlInfo != null)
+                object adInstanceInfo = polyOptKey.GetValue(adInstanceName);
+                if (adInstanceInfo != null)
                 {
-                    data = postBackUrlInfo.ToString();
+                    data = adInstanceInfo.ToString();
                 }
             }
             return data;
@@ -657,13 +657,13 @@ namespace PelsaVik.Core.Util.Configuration
         {
             string data = null;
             ValidateArgumentsForRegistryKeysRead(polyOptKey, names);
-            string postBackUrlName = names.SingleOrDefault(k => k == "owin:appStartup");
-            if (!string.IsNullOrEmpty(postBackUrlName))
+            string appStartupName = names.SingleOrDefault(k => k == "owin:appStartup");
+            if (!string.IsNullOrEmpty(appStartupName))
             {
-                object postBackUrlInfo = polyOptKey.GetValue(postBackUrlName);
-                if (postBackUrlInfo != null)
+                object appStartupInfo = polyOptKey.GetValue(appStartupName);
+                if (appStartupInfo != null)
                 {
-                    data = postBackUrlInfo.ToString();
+                    data = appStartupInfo.ToString();
                 }
             }
             return data;
@@ -673,13 +673,13 @@ namespace PelsaVik.Core.Util.Configuration
         {
             string data = null;
             ValidateArgumentsForRegistryKeysRead(polyOptKey, names);
-            string postBackUrlName = names.SingleOrDefault(k => k == "owin:AutomaticAppStartup");
-            if (!string.IsNullOrEmpty(postBackUrlName))
+            string automaticAppStartupName = names.SingleOrDefault(k => k == "owin:AutomaticAppStartup");
+            if (!string.IsNullOrEmpty(automaticAppStartupName))
             {
-                object postBackUrlInfo = polyOptKey.GetValue(postBackUrlName);
-                if (postBackUrlInfo != null)
+                object automaticAppStartupInfo = polyOptKey.GetValue(automaticAppStartupName);
+                if (automaticAppStartupInfo != null)
                 {
-                    data = postBackUrlInfo.ToString();
+                    data = automaticAppStartupInfo.ToString();
                 }
             }
             return data;
@@ -689,13 +689,13 @@ namespace PelsaVik.Core.Util.Configuration
         {
             ValidateArgumentsForRegistryKeysRead(polyOptKey, names);
             int authTypeValue = (int)ApplicationAuthType.CertificateAuth;
-            string postBackUrlName = names.FirstOrDefault(k => k == "AuthType");
-            if (!string.IsNullOrEmpty(postBackUrlName))
+            string authTypeName = names.FirstOrDefault(k => k == "AuthType");
+            if (!string.IsNullOrEmpty(authTypeName))
             {
-                object postBackUrlInfo = polyOptKey.GetValue(postBackUrlName);
-                if (postBackUrlInfo != null)
+                object authTypeInfo = polyOptKey.GetValue(authTypeName);
+                if (authTypeInfo != null)
                 {
-                    if (!int.TryParse(postBackUrlInfo.ToString().Trim(), out authTypeValue))
+                    if (!int.TryParse(authTypeInfo.ToString().Trim(), out authTypeValue))
                     {
                         authTypeValue = (int)ApplicationAuthType.CertificateAuth;
                     }
@@ -840,7 +840,7 @@ namespace PelsaVik.Core.Util.Configuration
                     Server = values[1],
                     Database = values[2],
                     Color = ConfiguratorBase.GetColorFromValues(values),
-                    IsTrustedConnection = ConfiguratorBase.GetTrustedConnectionFormValues(values),
+                    IsTrustedConnection = ConfiguratorBase.GetTrustedConnectionFromValues(values),
                     FailoverServer = values.Length >= 6 ? values[5] : string.Empty,
                     IsActiveDirectoryAuthentication = ConfiguratorBase.GetActiveDirectoryAuthentication(values),
                     DatabaseDescription = ConfiguratorBase.GetDatabaseDescription(values)
@@ -868,18 +868,18 @@ namespace PelsaVik.Core.Util.Configuration
 
         private static bool GetActiveDirectoryAuthentication(string[] values)
         {
-            bool isActiveDircetoryAuthemtication = false;
+            bool isActiveDirectoryAuthentication = false;
             if (ConfiguratorBase.IsValueArrayValid(values))
             {
                 if (values.Length >= 7)
                 {
-                    bool.TryParse(values[6], out isActiveDircetoryAuthemtication);
+                    bool.TryParse(values[6], out isActiveDirectoryAuthentication);
                 }
             }
-            return isActiveDircetoryAuthemtication;
+            return isActiveDirectoryAuthentication;
         }
 
-        private static bool GetTrustedConnectionFormValues(string[] values)
+        private static bool GetTrustedConnectionFromValues(string[] values)
         {
             bool isTrustedConnection = false;
             if (ConfiguratorBase.IsValueArrayValid(values))
@@ -1003,19 +1003,19 @@ namespace PelsaVik.Core.Util.Configuration
                     {
                         if (applicationRootKey.IsNotNull())
                         {
-                            using (Microsoft.Win32.RegistryKey polyOptKeyApplicationExchange = applicationRootKey.OpenSubKey("ConfigurationUtility", true))
+                            using (Microsoft.Win32.RegistryKey polyOptKeyApplicationConfigurationUtility = applicationRootKey.OpenSubKey("ConfigurationUtility", true))
                             {
-                                if (polyOptKeyApplicationExchange.IsNotNull())
+                                if (polyOptKeyApplicationConfigurationUtility.IsNotNull())
                                 {
-                                    string[] names = polyOptKeyApplicationExchange.GetValueNames();
+                                    string[] names = polyOptKeyApplicationConfigurationUtility.GetValueNames();
                                     if (names.Length != 0)
                                     {
                                         if (names.Any(key => key == "DatabaseOrder"))
                                         {
-                                            string dbordercol = polyOptKeyApplicationExchange.GetValue("DatabaseOrder").ToString();
-                                            if (!dbordercol.IsNullOrEmpty())
+                                            string databaseOrder = polyOptKeyApplicationConfigurationUtility.GetValue("DatabaseOrder").ToString();
+                                            if (!databaseOrder.IsNullOrEmpty())
                                             {
-                                                return dbordercol.Split(cValueSeparator).ToList();
+                                                return databaseOrder.Split(cValueSeparator).ToList();
                                             }
                                         }
                                     }
@@ -1049,7 +1049,7 @@ namespace PelsaVik.Core.Util.Configuration
             }
             Match portFound = portRegex.Match(iis);
             int portActual = int.Parse(portFound.Value.Replace(":", string.Empty));
-            string hostÑctual = iis.Replace(portFound.Value, string.Empty);
+            string hostActual = iis.Replace(portFound.Value, string.Empty);
             List<string> databaseOrder = this.ReadDatabaseDescriptionOrderKey();
             this.DeleteConfigurationUtilityRootKey();
             this.CreateConfigurationUtilityRootKey("ConfigurationUtility");
@@ -1058,7 +1058,7 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 if (polyOptKeyApplicationConfigurationUtility.IsNotNull())
                 {
-                    polyOptKeyApplicationConfigurationUtility.SetValue("Host", hostÑctual);
+                    polyOptKeyApplicationConfigurationUtility.SetValue("Host", hostActual);
                     polyOptKeyApplicationConfigurationUtility.SetValue("Port", portActual.ToString());
                     polyOptKeyApplicationConfigurationUtility.SetValue("SecurityMode", (int)securityMode);
                     polyOptKeyApplicationConfigurationUtility.SetValue("SecurityAlgorithmSuite", algorithmSuite.ToString());
@@ -1193,7 +1193,7 @@ namespace PelsaVik.Core.Util.Configuration
             return securityMode;
         }
 
-        public int UpdateServiceConfiguration(List<FilesConfiguration.DatabaseContextConfiguration> configuration, PelsaVik.Core.CommonTypes.DatabaseContextConfig.ElementsConfig configElemet, string reportingServerDirectory)
+        public int UpdateServiceConfiguration(List<FilesConfiguration.DatabaseContextConfiguration> configuration, PelsaVik.Core.CommonTypes.DatabaseContextConfig.ElementsConfig configElement, string reportingServerDirectory)
         {
             int noOfChanges = 0;
             string configFilePath = string.Empty;
@@ -1210,7 +1210,7 @@ namespace PelsaVik.Core.Util.Configuration
                         ,
                         null
                     )
-                    && SetReportsAuthenticationMode(configElemet, reportingServerDirectory)
+                    && SetReportsAuthenticationMode(configElement, reportingServerDirectory)
                 )
                 {
                     noOfChanges++;
@@ -1225,7 +1225,7 @@ namespace PelsaVik.Core.Util.Configuration
                     ,
                     configuration
                     ,
-                    configElemet
+                    configElement
                 )
             )
             {
@@ -1367,11 +1367,11 @@ namespace PelsaVik.Core.Util.Configuration
             connectionStringsSection.ConnectionStrings.Clear();
             if (configuration != null)
             {
-                System.Data.SqlClient.SqlConnectionStringBuilder bilder = null;
+                System.Data.SqlClient.SqlConnectionStringBuilder builder = null;
                 foreach (FilesConfiguration.DatabaseContextConfiguration item in configuration)
                 {
-                    bilder = ConfiguratorBase.GetSqlConnectionStringBuilder(item);
-                    connectionStringsSection.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings(item.DatabaseContext.Trim(), bilder.ToString(), ConfiguratorBase.cProviderName));
+                    builder = ConfiguratorBase.GetSqlConnectionStringBuilder(item);
+                    connectionStringsSection.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings(item.DatabaseContext.Trim(), builder.ToString(), ConfiguratorBase.cProviderName));
                 }
             }
         }
@@ -1468,11 +1468,11 @@ namespace PelsaVik.Core.Util.Configuration
                     System.Configuration.Configuration webConfig = WebConfigurationManager.OpenWebConfiguration(Path.AltDirectorySeparatorChar + reportingServiceAppName, GetSiteName());
                     if (webConfig != null)
                     {
-                        IdentitySection identyffId = webConfig.GetSection("system.web/identity") as IdentitySection;
+                        IdentitySection identitySection = webConfig.GetSection("system.web/identity") as IdentitySection;
                         AuthenticationSection authSections = webConfig.GetSection("system.web/authentication") as AuthenticationSection;
-                        if (identyffId != null)
+                        if (identitySection != null)
                         {
-                            identyffId.Impersonate = false;
+                            identitySection.Impersonate = false;
                         }
                         if (authSections != null)
                         {
@@ -1518,14 +1518,14 @@ namespace PelsaVik.Core.Util.Configuration
                 System.Configuration.Configuration webConfig = WebConfigurationManager.OpenWebConfiguration(Path.AltDirectorySeparatorChar + applicationName, GetSiteName());
                 if (webConfig != null)
                 {
-                    IdentitySection identyffId = webConfig.GetSection("system.web/identity") as IdentitySection;
+                    IdentitySection identitySection = webConfig.GetSection("system.web/identity") as IdentitySection;
                     AuthenticationSection authSections = webConfig.GetSection("system.web/authentication") as AuthenticationSection;
                     HttpCookiesSection httpCookiesSection = webConfig.GetSection("system.web/httpCookies") as HttpCookiesSection;
                     httpCookiesSection.RequireSSL = securityMode == SecurityMode.Transport;
-                    identyffId.LockItem = false;
-                    if (identyffId != null)
+                    identitySection.LockItem = false;
+                    if (identitySection != null)
                     {
-                        identyffId.Impersonate = configElement.ActiveDirectoryAuthentication;
+                        identitySection.Impersonate = configElement.ActiveDirectoryAuthentication;
                     }
                     if (authSections != null)
                     {
@@ -1665,22 +1665,22 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 throw new System.ArgumentException("updateWebConfig");
             }
-            ServiceHostingEnvironmentSection serviceEnviromentSection = updateWebConfig.GetSection(ConfiguratorBase.cSectionServiceModelServiceHostingEnvironment) as ServiceHostingEnvironmentSection;
-            if (serviceEnviromentSection != null)
+            ServiceHostingEnvironmentSection serviceEnvironmentSection = updateWebConfig.GetSection(ConfiguratorBase.cSectionServiceModelServiceHostingEnvironment) as ServiceHostingEnvironmentSection;
+            if (serviceEnvironmentSection != null)
             {
-                serviceEnviromentSection.MultipleSiteBindingsEnabled = true;
+                serviceEnvironmentSection.MultipleSiteBindingsEnabled = true;
             }
         }
 
-        internal static void SetServiceEndPoints(SecurityMode securityMode, ServiceElement serviceElemnt)
+        internal static void SetServiceEndPoints(SecurityMode securityMode, ServiceElement serviceElement)
         {
-            if (serviceElemnt == null)
+            if (serviceElement == null)
             {
-                throw new System.ArgumentException("serviceElemnt");
+                throw new System.ArgumentException("serviceElement");
             }
-            if (serviceElemnt.Endpoints != null && serviceElemnt.Endpoints.Count > 0)
+            if (serviceElement.Endpoints != null && serviceElement.Endpoints.Count > 0)
             {
-                foreach (ServiceEndpointElement endPoint in serviceElemnt.Endpoints)
+                foreach (ServiceEndpointElement endPoint in serviceElement.Endpoints)
                 {
                     if (endPoint.Contract.Equals("IMetadataExchange", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1984,14 +1984,14 @@ namespace PelsaVik.Core.Util.Configuration
             string filePath = Path.Combine(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())), fileConfigDeploy);
             if (FilesConfiguration.CheckConfigurationFile(filePath))
             {
-                XDocument configDelpoy = XDocument.Load(filePath);
-                List<XNode> endpoints = configDelpoy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).Where(n => (n as XElement).Name.LocalName.CompareTo("endpoint") == 0).ToList();
+                XDocument configDeploy = XDocument.Load(filePath);
+                List<XNode> endpoints = configDeploy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).Where(n => (n as XElement).Name.LocalName.CompareTo("endpoint") == 0).ToList();
                 XAttribute endpointAddress = endpoints.Count != 1 ? null : ((endpoints[0] as XElement).Attributes())
                                                             .SingleOrDefault(a => a.Name.LocalName.CompareTo("address") == 0);
                 if (endpointAddress != null && !string.IsNullOrEmpty(endpointAddress.Value.Trim()))
                 {
                     endpointAddress.Value = ConfiguratorBase.GetUrlWithNewHostAndPort(endpointAddress.Value, hostAndPortInfo, securityMode);
-                    configDelpoy.Save(filePath);
+                    configDeploy.Save(filePath);
                     operationResult = true;
                 }
             }
@@ -2020,8 +2020,8 @@ namespace PelsaVik.Core.Util.Configuration
             string filePath = Path.Combine(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())), fileConfigDeploy);
             if (FilesConfiguration.CheckConfigurationFile(filePath))
             {
-                XDocument configDelpoy = XDocument.Load(filePath);
-                XElement settingElement = (from n in configDelpoy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).Cast<XElement>()
+                XDocument configDeploy = XDocument.Load(filePath);
+                XElement settingElement = (from n in configDeploy.DescendantNodes().Where(n => n.NodeType == System.Xml.XmlNodeType.Element).Cast<XElement>()
                                            where n.Name.LocalName.Equals(cNodeReportingServiceSetting)
                                            &&
                                            (from c in n.Attributes()
@@ -2039,7 +2039,7 @@ namespace PelsaVik.Core.Util.Configuration
                         }
                     }
                 }
-                configDelpoy.Save(filePath);
+                configDeploy.Save(filePath);
                 operationResult = true;
             }
             return operationResult;
@@ -2147,8 +2147,8 @@ namespace PelsaVik.Core.Util.Configuration
 
         private bool SignApplicationManifest(string directoryClickOnceVersion, bool signResult, string applicationFilePath, string applicationManifestFilePath)
         {
-            bool hasIntermediateCertificate = ConfiguratorBase.IsCerificateExistsInStore(StoreName.CertificateAuthority, StoreLocation.LocalMachine, "B69E752BBE88B4458200A7C0F4F5B3CCE6F35B47");
-            bool hasRootCertificate = ConfiguratorBase.IsCerificateExistsInStore(StoreName.Root, StoreLocation.LocalMachine, "AFE5D244A8D1194230FF479FE2F897BBCD7A8CB4");
+            bool hasIntermediateCertificate = ConfiguratorBase.IsCertificateExistsInStore(StoreName.CertificateAuthority, StoreLocation.LocalMachine, "B69E752BBE88B4458200A7C0F4F5B3CCE6F35B47");
+            bool hasRootCertificate = ConfiguratorBase.IsCertificateExistsInStore(StoreName.Root, StoreLocation.LocalMachine, "AFE5D244A8D1194230FF479FE2F897BBCD7A8CB4");
             ConfiguratorBase.PrepareMageAndCertmgr("mage.exe", "certmgr.exe", (!hasIntermediateCertificate || !hasRootCertificate));
             string pfxCertTempFile = Path.GetRandomFileName();
             string trustedRootTempFile = Path.GetRandomFileName();
@@ -2178,10 +2178,10 @@ namespace PelsaVik.Core.Util.Configuration
                     {
                         if ((File.Exists(interTempFile1) || File.Exists(interTempFile2) && !hasIntermediateCertificate) || hasIntermediateCertificate)
                         {
-                            DirectoryInfo taketCertAndCertmgrFilesDirectory = new DirectoryInfo(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())));
-                            FileInfo[] deployFiles = taketCertAndCertmgrFilesDirectory.GetFiles("*" + cDeployExtention, SearchOption.AllDirectories);
+                            DirectoryInfo clickOnceVersionDirectory = new DirectoryInfo(Path.Combine(this.ConfigurationDirectoryPath, string.Format(directoryClickOnceVersion, this.GetAssemblyVersionDirectoryPath())));
+                            FileInfo[] deployFiles = clickOnceVersionDirectory.GetFiles("*" + cDeployExtention, SearchOption.AllDirectories);
                             ChangeDeployFilesExtentionsToNative(deployFiles);
-                            string pwC = "PFX_PASSWORD_PLACEHOLDER";
+                            string pfxPassword = "PFX_PASSWORD_PLACEHOLDER";
                             string certificateManagerRootStoreCommandLine = "-add {0} -s -r localmachine root";
                             string certificateManagerCAStoreCommandLine = "-add -c {0} -s -r localmachine CA";
                             string mageCommandLinePFX = " -Update \"{0}\" -CertFile \"{1}\" -Password \"{2}\" -Algorithm sha256RSA";
@@ -2205,7 +2205,7 @@ namespace PelsaVik.Core.Util.Configuration
                             }
                             if (signResult)
                             {
-                                arguments = string.Format(mageCommandLinePFX, applicationManifestFilePath, pfxCertTempFile, pwC);
+                                arguments = string.Format(mageCommandLinePFX, applicationManifestFilePath, pfxCertTempFile, pfxPassword);
                                 signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
                             }
                             if (signResult)
@@ -2215,7 +2215,7 @@ namespace PelsaVik.Core.Util.Configuration
                             }
                             if (signResult)
                             {
-                                arguments = string.Format(mageCommandLineSignApplication, applicationFilePath, pfxCertTempFile, pwC);
+                                arguments = string.Format(mageCommandLineSignApplication, applicationFilePath, pfxCertTempFile, pfxPassword);
                                 signResult = StartProcess(new ProcessStartInfo("mage.exe", arguments) { UseShellExecute = true }, arguments);
                             }
                             ChangeNativeFilesExtentionsToDeploy(deployFiles);
@@ -2309,13 +2309,13 @@ namespace PelsaVik.Core.Util.Configuration
 
         #region Method internal
 
-        internal static void PrepareMageAndCertmgr(string mageFile, string certmgr, bool IsNeedCreateCertMgrFile)
+        internal static void PrepareMageAndCertmgr(string mageFile, string certmgr, bool isNeedCreateCertMgrFile)
         {
             if (string.IsNullOrEmpty(mageFile))
             {
                 throw new System.ArgumentException(mageFile);
             }
-            if (IsNeedCreateCertMgrFile && string.IsNullOrEmpty(certmgr))
+            if (isNeedCreateCertMgrFile && string.IsNullOrEmpty(certmgr))
             {
                 throw new System.ArgumentException(certmgr);
             }
@@ -2323,7 +2323,7 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 File.WriteAllBytes(mageFile, Resources.mage);
             }
-            if (!File.Exists(certmgr) && IsNeedCreateCertMgrFile)
+            if (!File.Exists(certmgr) && isNeedCreateCertMgrFile)
             {
                 File.WriteAllBytes(certmgr, Resources.certmgr);
             }
@@ -2331,7 +2331,7 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 throw new FileNotFoundException(Resources.IDS_MAGE_NOT_FOUND, mageFile);
             }
-            if (!File.Exists(certmgr) && IsNeedCreateCertMgrFile)
+            if (!File.Exists(certmgr) && isNeedCreateCertMgrFile)
             {
                 throw new FileNotFoundException(Resources.IDS_CERT_MGR_NOT_FOUND, certmgr);
             }
@@ -2343,17 +2343,17 @@ namespace PelsaVik.Core.Util.Configuration
             {
                 throw new System.ArgumentException("deployFiles");
             }
-            string temp = string.Empty;
+            string nativeFileName = string.Empty;
             foreach (FileInfo file in deployFiles)
             {
                 if ((file != null) && (file.Exists))
                 {
-                    temp = file.FullName.Replace(cDeployExtention, string.Empty);
-                    if (File.Exists(temp))
+                    nativeFileName = file.FullName.Replace(cDeployExtention, string.Empty);
+                    if (File.Exists(nativeFileName))
                     {
-                        File.Delete(temp);
+                        File.Delete(nativeFileName);
                     }
-                    file.MoveTo(temp);
+                    file.MoveTo(nativeFileName);
                 }
             }
         }
@@ -2373,21 +2373,21 @@ namespace PelsaVik.Core.Util.Configuration
             }
         }
 
-        internal static void DeleteMageAndCertmgrFiles(string cMageFile, string cCertmgr)
+        internal static void DeleteMageAndCertmgrFiles(string mageFile, string certmgr)
         {
             int deleteAttempt = 1000;
             do
             {
                 try
                 {
-                    File.Delete(cCertmgr);
-                    File.Delete(cMageFile);
+                    File.Delete(certmgr);
+                    File.Delete(mageFile);
                 }
                 catch
                 {
                     deleteAttempt--;
                 }
-                if (!File.Exists(cMageFile) && !File.Exists(cCertmgr))
+                if (!File.Exists(mageFile) && !File.Exists(certmgr))
                 {
                     break;
                 }
@@ -2395,7 +2395,7 @@ namespace PelsaVik.Core.Util.Configuration
             while (deleteAttempt > 0);
         }
 
-        internal static bool StartProcess(ProcessStartInfo start, string commangArguments)
+        internal static bool StartProcess(ProcessStartInfo start, string commandArguments)
         {
             if (start == null)
             {
@@ -2425,7 +2425,7 @@ namespace PelsaVik.Core.Util.Configuration
             return operationResult;
         }
 
-        internal static bool IsCerificateExistsInStore(StoreName store, StoreLocation location, string thumbprint)
+        internal static bool IsCertificateExistsInStore(StoreName store, StoreLocation location, string thumbprint)
         {
             if (string.IsNullOrEmpty(thumbprint))
             {

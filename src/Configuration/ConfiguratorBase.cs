@@ -24,6 +24,7 @@ using System.Threading;
 using System.Web.Configuration;
 using Microsoft.Web.Administration;
 using System.Security.Principal;
+using ConfigArrayIndexes = PelsaVik.Core.Util.Configuration.FilesConfiguration.DatabaseContextConfiguration.ConfigArrayIndexes;
 
 namespace PelsaVik.Core.Util.Configuration
 {
@@ -828,7 +829,7 @@ namespace PelsaVik.Core.Util.Configuration
                 value = string.Empty;
             }
             string[] values = value.Split(ConfiguratorBase.cValueSeparator);
-            if (!ConfiguratorBase.IsValueArrayValid(values) || string.Compare(values[0], context, false) != 0)
+            if (!ConfiguratorBase.IsValueArrayValid(values) || string.Compare(values[(int)ConfigArrayIndexes.DatabaseContext], context, false) != 0)
             {
                 return;
             }
@@ -836,12 +837,12 @@ namespace PelsaVik.Core.Util.Configuration
             (
                 new FilesConfiguration.DatabaseContextConfiguration
                 {
-                    DatabaseContext = values[0],
-                    Server = values[1],
-                    Database = values[2],
+                    DatabaseContext = values[(int)ConfigArrayIndexes.DatabaseContext],
+                    Server = values[(int)ConfigArrayIndexes.Server],
+                    Database = values[(int)ConfigArrayIndexes.Database],
                     Color = ConfiguratorBase.GetColorFromValues(values),
                     IsTrustedConnection = ConfiguratorBase.GetTrustedConnectionFromValues(values),
-                    FailoverServer = values.Length >= 6 ? values[5] : string.Empty,
+                    FailoverServer = values.Length > (int)ConfigArrayIndexes.FailoverServer ? values[(int)ConfigArrayIndexes.FailoverServer] : string.Empty,
                     IsActiveDirectoryAuthentication = ConfiguratorBase.GetActiveDirectoryAuthentication(values),
                     DatabaseDescription = ConfiguratorBase.GetDatabaseDescription(values)
                 }
@@ -853,9 +854,9 @@ namespace PelsaVik.Core.Util.Configuration
             string databaseDescription = string.Empty;
             if (ConfiguratorBase.IsValueArrayValid(values))
             {
-                if (values.Length >= 8)
+                if (values.Length > (int)ConfigArrayIndexes.DatabaseDescription)
                 {
-                    databaseDescription = values[7];
+                    databaseDescription = values[(int)ConfigArrayIndexes.DatabaseDescription];
                 }
             }
             return databaseDescription;
@@ -863,7 +864,7 @@ namespace PelsaVik.Core.Util.Configuration
 
         internal static bool IsValueArrayValid(string[] values)
         {
-            return (values != null) && values.Any() && (values.Length >= 4);
+            return (values != null) && values.Any() && (values.Length > (int)ConfigArrayIndexes.Color);
         }
 
         private static bool GetActiveDirectoryAuthentication(string[] values)
@@ -871,9 +872,9 @@ namespace PelsaVik.Core.Util.Configuration
             bool isActiveDirectoryAuthentication = false;
             if (ConfiguratorBase.IsValueArrayValid(values))
             {
-                if (values.Length >= 7)
+                if (values.Length > (int)ConfigArrayIndexes.IsActiveDirectoryAuthentication)
                 {
-                    bool.TryParse(values[6], out isActiveDirectoryAuthentication);
+                    bool.TryParse(values[(int)ConfigArrayIndexes.IsActiveDirectoryAuthentication], out isActiveDirectoryAuthentication);
                 }
             }
             return isActiveDirectoryAuthentication;
@@ -884,9 +885,9 @@ namespace PelsaVik.Core.Util.Configuration
             bool isTrustedConnection = false;
             if (ConfiguratorBase.IsValueArrayValid(values))
             {
-                if (values.Length >= 5)
+                if (values.Length > (int)ConfigArrayIndexes.IsTrustedConnection)
                 {
-                    bool.TryParse(values[4], out isTrustedConnection);
+                    bool.TryParse(values[(int)ConfigArrayIndexes.IsTrustedConnection], out isTrustedConnection);
                 }
             }
             return isTrustedConnection;
@@ -897,7 +898,7 @@ namespace PelsaVik.Core.Util.Configuration
             int colorValue = 16;
             if (ConfiguratorBase.IsValueArrayValid(values))
             {
-                if (int.TryParse(values[3], out colorValue))
+                if (int.TryParse(values[(int)ConfigArrayIndexes.Color], out colorValue))
                 {
                     if (colorValue > PelsaVik.Core.CommonTypes.DatabaseContextConfig.ContextProperty.GetLoginColors().Length)
                     {
